@@ -6,7 +6,7 @@ namespace QuickGuide.Tests;
 public class ChannelItTests
 {
     // A windir folder holding ehome\BladeRunnerPro\GuideData and QuickGuide.
-    static string Windir(string? listing, bool quickGuideFolder = true)
+    internal static string Windir(string? listing, bool quickGuideFolder = true)
     {
         var windir = Programs.NewFolder();
         var repository = Path.Combine(windir, "ehome", "BladeRunnerPro");
@@ -18,9 +18,9 @@ public class ChannelItTests
         return windir;
     }
 
-    static string ChannelInfo(string windir) => Path.Combine(windir, "ehome", "BladeRunnerPro", "QuickGuide", "ChannelInfo.xml");
+    internal static string ChannelInfo(string windir) => Path.Combine(windir, "ehome", "BladeRunnerPro", "QuickGuide", "ChannelInfo.xml");
 
-    static (int ExitCode, string Output) Run(string windir) => Programs.Run(Programs.ChannelItExe, windir, windir);
+    internal static (int ExitCode, string Output) Run(string windir) => Programs.Run(Programs.ChannelItExe, windir, windir);
 
     [Fact]
     public void WritesOneChannelForEachDisplayName()

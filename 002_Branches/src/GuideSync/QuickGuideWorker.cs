@@ -99,10 +99,10 @@ namespace QuickGuide
 		QuickGuideWorker worker = new QuickGuideWorker();
 
 		[STAThread]
-		static void Main()
+		static int Main()
 		{
 			var starter = new Starter();
-			starter.Run();
+			return starter.Run();
 		}
 
 		private int Run()

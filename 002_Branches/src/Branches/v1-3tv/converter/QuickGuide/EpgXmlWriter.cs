@@ -577,12 +577,12 @@ namespace QuickGuide
 			}
 			programsString.Append("</scheduleEntries>");
 
-			if (progs.IndexOfValue("0") > -1) 
+			if (progs.IndexOfValue(null) > -1) 
 			{
 				Console.WriteLine("The following Categories were not found in Categories.txt");
 				for (int x=0;x<progs.Count;x++) 
 				{
-					if (progs[progs.GetKey(x)].ToString() == "0")
+					if (progs[progs.GetKey(x)] == null)
 						Console.WriteLine(progs.GetKey(x));
 
 				}
