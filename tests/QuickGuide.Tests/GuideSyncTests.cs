@@ -28,7 +28,7 @@ public class GuideSyncTests
         return (exitCode, output, File.Exists(guide) ? XDocument.Load(guide) : null);
     }
 
-    static string Listing(params string[] programmes) => "<tv>" + string.Concat(programmes) + "</tv>";
+    static string Listing(params string[] elements) => "<tv>" + string.Concat(elements) + "</tv>";
 
     static string Programme(string channel, string start, string stop, string inner) =>
         $"<programme start=\"{start}\" stop=\"{stop}\" channel=\"{channel}\">{inner}</programme>";
@@ -48,12 +48,13 @@ public class GuideSyncTests
     [Fact]
     public void WritesTheGuideFromChannelItsLineup()
     {
-        var listing = "<tv><channel id=\"A\"><display-name>A</display-name></channel><channel id=\"B\"><display-name>B</display-name></channel>"
-            + "<channel id=\"C\"><display-name>C</display-name></channel>"
-            + Programme("A", "20261211060000", "20261211070000", "<title>Early</title>")
-            + Programme("A", "20261211070000", "20261211080000", "<title>Late</title>")
-            + Programme("B", "20261211060000", "20261211080000", "<title>Long</title>")
-            + Programme("C", "20261211060000", "20261211070000", "<title>Hidden</title>") + "</tv>";
+        var listing = Listing(
+            "<channel id=\"A\"><display-name>A</display-name></channel><channel id=\"B\"><display-name>B</display-name></channel>",
+            "<channel id=\"C\"><display-name>C</display-name></channel>",
+            Programme("A", "20261211060000", "20261211070000", "<title>Early</title>"),
+            Programme("A", "20261211070000", "20261211080000", "<title>Late</title>"),
+            Programme("B", "20261211060000", "20261211080000", "<title>Long</title>"),
+            Programme("C", "20261211060000", "20261211070000", "<title>Hidden</title>"));
         var windir = ChannelItTests.Windir(listing);
         ChannelItTests.Run(windir);
         var lineup = File.ReadAllText(ChannelItTests.ChannelInfo(windir)).Replace("<virtualchannel>3<", "<virtualchannel>0<");
