@@ -49,11 +49,11 @@ public class GuideSyncTests
     public void WritesTheGuideFromChannelItsLineup()
     {
         var listing = Listing(
-            "<channel id=\"A\"><display-name>A</display-name></channel><channel id=\"B\"><display-name>B</display-name></channel>",
+            "<channel id=\"A\"><display-name>A</display-name></channel><channel id=\"B\"><display-name>B &amp; \"Co\"</display-name></channel>",
             "<channel id=\"C\"><display-name>C</display-name></channel>",
             Programme("A", "20261211060000", "20261211070000", "<title>Early</title>"),
             Programme("A", "20261211070000", "20261211080000", "<title>Late</title>"),
-            Programme("B", "20261211060000", "20261211080000", "<title>Long</title>"),
+            Programme("B &amp; &quot;Co&quot;", "20261211060000", "20261211080000", "<title>Long</title>"),
             Programme("C", "20261211060000", "20261211070000", "<title>Hidden</title>"));
         var windir = ChannelItTests.Windir(listing);
         ChannelItTests.Run(windir);
@@ -65,13 +65,13 @@ public class GuideSyncTests
         Assert.NotNull(guide);
         Assert.Equal("MSEPG", guide.Root!.Name.LocalName);
         Assert.Equal("2026-12-11T06:00:00 2026-12-11T08:00:00", Attributes(guide.Root, "start", "stop"));
-        Assert.Equal(new[] { "A 1", "B 2" }, guide.Descendants("s").Select(s => Attributes(s, "name", "virtualchannelnumber")));
+        Assert.Equal(new[] { "A 1", "B & \"Co\" 2" }, guide.Descendants("s").Select(s => Attributes(s, "name", "virtualchannelnumber")));
         var programs = guide.Descendants("p").ToList();
         Assert.Equal(new[] { "No Data", "Early", "Late", "Long" }, programs.Select(p => (string?)p.Attribute("t")));
         Assert.Equal("100000 0", Attributes(programs[0], "i", "index"));
         Assert.All(programs.Skip(1), p => Assert.Equal((string?)p.Attribute("i"), (string?)p.Attribute("se")));
         Assert.Equal(new[] { "1 Early 3600", "2 Late 3600" }, Airings(guide, "A").Select(se => Attributes(se, "p", "progr", "d")));
-        Assert.Equal(new[] { "3 Long 7200" }, Airings(guide, "B").Select(se => Attributes(se, "p", "progr", "d")));
+        Assert.Equal(new[] { "3 Long 7200" }, Airings(guide, "B & \"Co\"").Select(se => Attributes(se, "p", "progr", "d")));
         Assert.Equal("2026-12-11T06:00:00", (string?)guide.Descendants("ses").First().Attribute("start"));
     }
 
@@ -80,13 +80,14 @@ public class GuideSyncTests
     {
         var listing = Listing(
             Programme("A", "20261211060000 +0100", "202612110600", "<title>One</title>"),
-            Programme("A", "20261211063000 UTC", "20261211070000", "<title>Two</title>"));
+            Programme("A", "20261211063000 UTC", "20261211070000", "<title>Two</title>"),
+            Programme("A", "20261211065000", "20261211070000", "<title>Three</title>"));
 
         var guide = Run(listing, Lineup(("A", 1))).Guide!;
 
         Assert.Equal("2026-12-11T05:00:00 2026-12-11T07:00:00", Attributes(guide.Root!, "start", "stop"));
         Assert.Equal("2026-12-11T05:00:00", (string?)guide.Descendants("ses").Single().Attribute("start"));
-        Assert.Equal(new[] { "1 One 3600", "0 No Data 1800", "2 Two 1800" }, Airings(guide, "A").Select(se => Attributes(se, "p", "progr", "d")));
+        Assert.Equal(new[] { "1 One 3600", "0 No Data 1800", "2 Two 1200", "3 Three 600" }, Airings(guide, "A").Select(se => Attributes(se, "p", "progr", "d")));
     }
 
     [Fact]

@@ -31,7 +31,7 @@ static class Programs
             RedirectStandardError = true,
         };
         start.Environment["MONO_IOMAP"] = "all";
-        start.Environment["TZ"] = "UTC";
+        start.Environment["TZ"] = "Europe/Berlin"; // not UTC, so that a listing's times read as local time would show
         if (windir != null)
             start.Environment["windir"] = windir;
         using var process = Process.Start(start)!;

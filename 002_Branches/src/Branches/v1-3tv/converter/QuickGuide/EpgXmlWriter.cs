@@ -135,13 +135,13 @@ namespace QuickGuide
 			{
 				// UTC
 				s = s.Substring(0,4) + "-" + s.Substring(4,2) + "-" + s.Substring(6,2) + " " +
-						s.Substring(8,2) + ":" + s.Substring(10,2) + ":" + s.Substring(12,2);
+						s.Substring(8,2) + ":" + s.Substring(10,2) + ":" + s.Substring(12,2) + "+0000";
 			}
 			else if (s.Length==12)
 			{
 				// UTC
 				s = s.Substring(0,4) + "-" + s.Substring(4,2) + "-" + s.Substring(6,2) + " " +
-					s.Substring(8,2) + ":" + s.Substring(10,2) + ":00";
+					s.Substring(8,2) + ":" + s.Substring(10,2) + ":00+0000";
 			}
 			try
 			{
@@ -335,6 +335,7 @@ namespace QuickGuide
 								//The length of the segment these errors occur on is off
 								//but it is usually only off by a couple of minutes and
 								//is preferred to having out of whack schedule entries.
+								stopStamp = tmpStop;
 								ts = tmpStop.Subtract(startStamp);
 							}
 						}
@@ -560,7 +561,7 @@ namespace QuickGuide
 				string startDateasString = csm2.startDate.ToString("s");
 				string ioffset = csm2.ServiceChannelOffset.ToString();
 
-				csm2.sb.Insert(0, "<ses ct=\"" + csm2.Count.ToString() + "\" name=\"" + csm2.Channel_ID + "\" io=\"" + ioffset + "\" start=\"" + startDateasString + "\">");
+				csm2.sb.Insert(0, "<ses ct=\"" + csm2.Count.ToString() + "\" name=\"" + System.Web.HttpUtility.HtmlEncode(csm2.Channel_ID) + "\" io=\"" + ioffset + "\" start=\"" + startDateasString + "\">");
 				csm2.sb.Append("</ses>");
 			}
 			
@@ -659,7 +660,7 @@ namespace QuickGuide
 				string id = cname.GetHashCode().ToString();
 
 				trString.Append("<tr xsi:type=\"trGenericType\" number=\"" + vc + "\" a=\"1\">");
-				trString.Append("<s name=\"" + cname + "\" " + "call_sign=\"" + cname + "\" " + 
+				trString.Append("<s name=\"" + System.Web.HttpUtility.HtmlEncode(cname) + "\" " + "call_sign=\"" + System.Web.HttpUtility.HtmlEncode(cname) + "\" " + 
 					"id=\"" + id + "\" virtualchannelnumber=\"" + vc + "\" ppv=\"0\" ");
 				trString.Append("/></tr>\n");
 
