@@ -658,9 +658,10 @@ namespace QuickGuide
 				string cname = channels[c]["name"].ToString();
 				string vc = channels[c]["virtualchannel"].ToString();
 				string id = cname.GetHashCode().ToString();
+				string cnameXml = System.Web.HttpUtility.HtmlEncode(cname);
 
 				trString.Append("<tr xsi:type=\"trGenericType\" number=\"" + vc + "\" a=\"1\">");
-				trString.Append("<s name=\"" + System.Web.HttpUtility.HtmlEncode(cname) + "\" " + "call_sign=\"" + System.Web.HttpUtility.HtmlEncode(cname) + "\" " + 
+				trString.Append("<s name=\"" + cnameXml + "\" " + "call_sign=\"" + cnameXml + "\" " + 
 					"id=\"" + id + "\" virtualchannelnumber=\"" + vc + "\" ppv=\"0\" ");
 				trString.Append("/></tr>\n");
 
