@@ -167,19 +167,19 @@ namespace QuickGuide
 		/// <returns></returns>
 		private string GetProgramsAndSchedule(string start, string stop, DataView programs, DataView channels, DataSet XMLTV)
 		{
-			ArrayList challs = new System.Collections.ArrayList();
-			SortedList progs = new System.Collections.SortedList(new System.Collections.CaseInsensitiveComparer());
+			ArrayList channelSchedules = new System.Collections.ArrayList();
+			SortedList seenCategories = new System.Collections.SortedList(new System.Collections.CaseInsensitiveComparer());
 			System.Collections.Specialized.StringDictionary dic = new System.Collections.Specialized.StringDictionary();
-			int quickseedwarn = 0;
+			int longProgramsDuration = 0;
 			
-			bool quickseed = false;
-			try { quickseed = bool.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsAreMovies")); }
+			bool longProgramsAreMovies = false;
+			try { longProgramsAreMovies = bool.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsAreMovies")); }
 			catch{}
 			
-			try { quickseedwarn = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsDuration").ToString()); }
-			catch{ quickseed = false;}
+			try { longProgramsDuration = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsDuration").ToString()); }
+			catch{ longProgramsAreMovies = false;}
 
-			if (quickseedwarn == 0) {quickseed = false;}
+			if (longProgramsDuration == 0) {longProgramsAreMovies = false;}
 
 
 			bool findDupes = false;
@@ -249,7 +249,7 @@ namespace QuickGuide
 					cat = this.ChannelScheduleMapManager[vc];
 					csm = (ChannelScheduleMapping)cat;
 					csm.Channel_ID = channelID;
-					challs.Add(csm);
+					channelSchedules.Add(csm);
 
 					if (programs.Count == 0) 
 					{
@@ -270,7 +270,7 @@ namespace QuickGuide
 						string programID = programs[p]["programme_ID"].ToString();
 						string title = ColumnValue(XMLTV, programID, "title", "title_Column");
 						bool hasMovieTitlePrefix = false;
-						int QS_dur = 0;
+						int QS_schedAtr = 0;
 						int QS_atr = 0;
 						int QS_rating = 0;
 
@@ -344,9 +344,9 @@ namespace QuickGuide
 						{
 							//If Total Seconds is zero, we're at the end of all programs for this 
 							//channel, or there was no programming at all.
-							if (ts.TotalMinutes > quickseedwarn) 
+							if (ts.TotalMinutes > longProgramsDuration) 
 							{
-								if (quickseed)
+								if (longProgramsAreMovies)
 									hasMovieTitlePrefix = true;
 							}
 
@@ -427,7 +427,7 @@ namespace QuickGuide
 							//does the programme have a valid previously shown?
 							bool hasPreviouslyShown = this.TableExists(XMLTV, programID, "previously-shown");
 							//does the programme have a valid widescreen flag
-							bool has189 = this.ColumnHasValue(XMLTV, programID, "video","aspect",WideScreenValues);
+							bool hasWideScreen = this.ColumnHasValue(XMLTV, programID, "video","aspect",WideScreenValues);
 							
 							//does the programme have a valid l HDTV flag
 							bool hasHDTV = this.ColumnHasValue(XMLTV, programID, "video", HDTVelement, HDTVvalues);
@@ -444,7 +444,7 @@ namespace QuickGuide
 									if (progAttrMovie != null) { QS_atr += int.Parse(progAttrMovie.ToString()); }
 									
 									object schedAttrMovie = this.ScheduleAttributes["MSEPGA_MOVIE"];
-									if (schedAttrMovie != null) { QS_dur += int.Parse(schedAttrMovie.ToString()); }
+									if (schedAttrMovie != null) { QS_schedAtr += int.Parse(schedAttrMovie.ToString()); }
 								}
 							}
 
@@ -453,15 +453,15 @@ namespace QuickGuide
 								object progAttrRepeat = this.ProgramAttributes["MSEPGA_REPEAT"];
 								if (progAttrRepeat != null) { QS_atr += int.Parse(progAttrRepeat.ToString()); }
 								object schedAttrRepeat = this.ScheduleAttributes["MSEPGA_REPEAT"];
-								if (schedAttrRepeat != null) { QS_dur += int.Parse(schedAttrRepeat.ToString()); }
+								if (schedAttrRepeat != null) { QS_schedAtr += int.Parse(schedAttrRepeat.ToString()); }
 							}
 							
-							if (has189) 
+							if (hasWideScreen) 
 							{
 								object progAttrLetterbox = this.ProgramAttributes["MSEPGA_LETTERBOX"];
 								if (progAttrLetterbox != null) { QS_atr += int.Parse(progAttrLetterbox.ToString()); }
 								object schedAttrLetterbox = this.ScheduleAttributes["MSEPGA_LETTERBOX"];
-								if (schedAttrLetterbox != null) { QS_dur += int.Parse(schedAttrLetterbox.ToString()); }
+								if (schedAttrLetterbox != null) { QS_schedAtr += int.Parse(schedAttrLetterbox.ToString()); }
 							}
 
 							if (hasHDTV) 
@@ -469,13 +469,13 @@ namespace QuickGuide
 								object progAttrHDTV = this.ProgramAttributes["MSEPGA_HDTV"];
 								if (progAttrHDTV != null) { QS_atr += int.Parse(progAttrHDTV.ToString()); }
 								object schedAttrHDTV = this.ScheduleAttributes["MSEPGA_HDTV"];
-								if (schedAttrHDTV != null) { QS_dur += int.Parse(schedAttrHDTV.ToString()); }
+								if (schedAttrHDTV != null) { QS_schedAtr += int.Parse(schedAttrHDTV.ToString()); }
 							}
 
 							if (hasSubtitles) 
 							{
       							object schedAttrSubtitled = this.ScheduleAttributes["MSEPGA_SUBTITLED"];
-								if (schedAttrSubtitled != null) { QS_dur += int.Parse(schedAttrSubtitled.ToString()); }
+								if (schedAttrSubtitled != null) { QS_schedAtr += int.Parse(schedAttrSubtitled.ToString()); }
 							}
 
 							if (bIsDup == false)
@@ -514,7 +514,7 @@ namespace QuickGuide
 									if (catName.Length >0) 
 									{
 										o = Categories[catName];
-										progs[catName] = o;
+										seenCategories[catName] = o;
 									} 
 									else 
 										o = null;
@@ -544,7 +544,7 @@ namespace QuickGuide
 
 							//Add the Schedule entries for the specified channel
 							csm.sb.Append("<se p=\"" + index_str + "\" progr=\"" + title + "\" d=\"" + ts.TotalSeconds + "\" "); 
-							csm.sb.Append(" a=\"" + QS_dur.ToString() + "\" ");  
+							csm.sb.Append(" a=\"" + QS_schedAtr.ToString() + "\" ");  
 							csm.sb.Append(" />\n");
 							csm.Count++;
 							if (bIsDup == false)
@@ -555,7 +555,7 @@ namespace QuickGuide
 			}
 
 			//We know how many programs there are, and where the Schedule started with this one.
-			foreach (object obj in challs)
+			foreach (object obj in channelSchedules)
 			{
 				ChannelScheduleMapping csm2 = (ChannelScheduleMapping)obj;
 				string startDateasString = csm2.startDate.ToString("s");
@@ -571,20 +571,20 @@ namespace QuickGuide
 			programsString.Append("</programs>");
 
 			programsString.Append("<scheduleEntries xmlns:sql=\"urn:schemas-microsoft-com:xml-sql\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-			foreach (object obj in challs)
+			foreach (object obj in channelSchedules)
 			{
 				ChannelScheduleMapping csm2 = (ChannelScheduleMapping)obj;
 				programsString.Append(csm2.sb.ToString());
 			}
 			programsString.Append("</scheduleEntries>");
 
-			if (progs.IndexOfValue(null) > -1) 
+			if (seenCategories.IndexOfValue(null) > -1) 
 			{
 				Console.WriteLine("The following Categories were not found in Categories.txt");
-				for (int x=0;x<progs.Count;x++) 
+				for (int x=0;x<seenCategories.Count;x++) 
 				{
-					if (progs[progs.GetKey(x)] == null)
-						Console.WriteLine(progs.GetKey(x));
+					if (seenCategories[seenCategories.GetKey(x)] == null)
+						Console.WriteLine(seenCategories.GetKey(x));
 
 				}
 			}
