@@ -176,7 +176,7 @@ namespace QuickGuide
 			try { longProgramsAreMovies = bool.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsAreMovies")); }
 			catch{}
 			
-			try { longProgramsDuration = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsDuration").ToString()); }
+			try { longProgramsDuration = int.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("LongProgramsDuration")); }
 			catch{ longProgramsAreMovies = false;}
 
 			if (longProgramsDuration == 0) {longProgramsAreMovies = false;}
@@ -221,17 +221,14 @@ namespace QuickGuide
 			DateTime lastStopStamp = DateTime.MinValue;
 
 			ChannelScheduleMapping csm;
-			object cat;
+			object ratingValue;
 			int index = 0;
 			string index_str;
 
 			if (programs.Count > NoDataProgramID) {NoDataProgramID = programs.Count + 10;}
 
-			string NoDataProgID_str = NoDataProgramID.ToString();
-			string No_Data_Title = NoDataTitle;
-			string No_Data_Desc = NoDataDescription;
 			//Add on the default program, because each program requires an index and the first program needs to be the Default Program
-			programsString.Append("<p i=\"" + NoDataProgID_str + "\"" + " index=\"" + index.ToString() + "\"" + " d=\"" + No_Data_Desc + "\" t=\"" + No_Data_Title + "\"/>");
+			programsString.Append("<p i=\"" + NoDataProgramID.ToString() + "\"" + " index=\"" + index.ToString() + "\"" + " d=\"" + NoDataDescription + "\" t=\"" + NoDataTitle + "\"/>");
 			index++;
 
 			for (int c = 0; c < channels.Count;c++) 
@@ -246,8 +243,7 @@ namespace QuickGuide
 					programs.Sort = "start ASC";
 
 					string vc = channels.Table.Select("channelID = '" + channelFilterID + "'", "channelID ASC")[0]["virtualchannel"].ToString();
-					cat = this.ChannelScheduleMapManager[vc];
-					csm = (ChannelScheduleMapping)cat;
+					csm = (ChannelScheduleMapping)this.ChannelScheduleMapManager[vc];
 					csm.Channel_ID = channelID;
 					channelSchedules.Add(csm);
 
@@ -408,20 +404,20 @@ namespace QuickGuide
 								}
 								ratingMappingName += "_" + rtString.ToUpper();
 								object rm = this.RatingMappings[ratingMappingName];
-								cat = this.Ratings[ratingMappingName];
-								if (cat == null && rm != null) 
+								ratingValue = this.Ratings[ratingMappingName];
+								if (ratingValue == null && rm != null) 
 								{
-									cat = this.Ratings[rm.ToString()];
+									ratingValue = this.Ratings[rm.ToString()];
 								}
 							} 
 							else 
 							{
-								cat = null;
+								ratingValue = null;
 							}
 
-							if (cat != null) 
+							if (ratingValue != null) 
 							{
-								QS_rating += int.Parse(cat.ToString());
+								QS_rating += int.Parse(ratingValue.ToString());
 							}
 
 							//does the programme have a valid previously shown?
@@ -482,7 +478,6 @@ namespace QuickGuide
 							{
 								string CRC = this.HashCode(startStamp, title, channelID);
 
-								index_str= index.ToString();
 								programsString.Append("<p i=\"" + CRC + "\"" + " index=\"" + index.ToString() + "\"" + " d=\"" + desc + "\" t=\"" + title + "\" se=\"" + CRC + "\" ");
 								if (subtitle.Length == 0) 
 								{
@@ -534,7 +529,7 @@ namespace QuickGuide
 
 							if (printempty) 
 							{
-								csm.sb.Append("<se p=\"" + 0 + "\" progr=\"" + No_Data_Title
+								csm.sb.Append("<se p=\"" + 0 + "\" progr=\"" + NoDataTitle
 									+ "\" d=\"" + timediff.TotalSeconds + "\" a=\"0\" />");
 								csm.Count++;
 							}
@@ -555,9 +550,8 @@ namespace QuickGuide
 			}
 
 			//We know how many programs there are, and where the Schedule started with this one.
-			foreach (object obj in channelSchedules)
+			foreach (ChannelScheduleMapping csm2 in channelSchedules)
 			{
-				ChannelScheduleMapping csm2 = (ChannelScheduleMapping)obj;
 				string startDateasString = csm2.startDate.ToString("s");
 				string ioffset = csm2.ServiceChannelOffset.ToString();
 
@@ -571,9 +565,8 @@ namespace QuickGuide
 			programsString.Append("</programs>");
 
 			programsString.Append("<scheduleEntries xmlns:sql=\"urn:schemas-microsoft-com:xml-sql\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-			foreach (object obj in channelSchedules)
+			foreach (ChannelScheduleMapping csm2 in channelSchedules)
 			{
-				ChannelScheduleMapping csm2 = (ChannelScheduleMapping)obj;
 				programsString.Append(csm2.sb.ToString());
 			}
 			programsString.Append("</scheduleEntries>");
@@ -864,8 +857,7 @@ namespace QuickGuide
 		private string HashCode(DateTime xDate, string xTitle, string xChannel)
 		{
 			string s = xDate.ToString() + xTitle + xChannel;
-			string stuff = s.GetHashCode().ToString();
-			return stuff.Replace("-","");  // The minus sign is illegal, replace with nothing
+			return s.GetHashCode().ToString().Replace("-","");  // The minus sign is illegal, replace with nothing
 		}
 	}
 }
