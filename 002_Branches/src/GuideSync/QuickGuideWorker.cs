@@ -26,8 +26,8 @@ namespace QuickGuide
 			try
 			{
 				// Load in the Channel XML from the other EPG database
-				var backupData = new DataSet();
-				backupData.ReadXml(ConfigurationManager.AppSettings.Get("ChannelInfo"),XmlReadMode.Auto);
+				var channelData = new DataSet();
+				channelData.ReadXml(ConfigurationManager.AppSettings.Get("ChannelInfo"),XmlReadMode.Auto);
 
 				// Load the .NET XMLTV schema
 				ds.ReadXmlSchema(ConfigurationManager.AppSettings.Get("XMLTVSchema"));
@@ -43,7 +43,7 @@ namespace QuickGuide
 				// Now save out the xmltv file
 				var epg_output_file = String.Format("{0}guide.xml", OutputPath);
 
-				return writer.Create(ds, backupData, epg_output_file);
+				return writer.Create(ds, channelData, epg_output_file);
 			}
 			catch (FileNotFoundException ex)
 			{
